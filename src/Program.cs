@@ -11,6 +11,7 @@ namespace SharePoint.Connectors.SP2010
         static void Main(string[] args)
         {
             ISharePointProxy proxy = new ServicesProxy_Class();
+            proxy.Initialise(new ConnectionOptions { Host = "https://sharepoint.example/" }, new PriraTor.PluginUtils.Common.PluginSettings(), new PriraTor.PluginUtils.Common.PluginLogger());
 
             // Sample call to the Site Content Type method
             proxy.GetContentTypes("https://sharepoint.example/");

@@ -1610,6 +1610,34 @@ namespace SharePoint.Connectors.SP2010
 			}
 		}
 
+		//Return the sub-folders, and the files when asked, of the folder at weburl.FileUrl
+		private SPNode[] GetSubFolders(ClientContext client_context, WebUrl weburl, bool include_files)
+		{
+			try
+			{
+				string folder_url=SPHelper.UrlJoin(client_context.Web.ServerRelativeUrl, weburl.FileUrl);
+				Folder folder=client_context.Web.GetFolderByServerRelativeUrl("/"+folder_url.Trim(new char[]{'/'}));
+				client_context.Load(folder.Folders);
+				if (include_files)
+					client_context.Load(folder.Files);
+				client_context.ExecuteQuery();
+				List<SPNode> nodes=new List<SPNode>();
+				foreach(Folder sub_folder in folder.Folders)
+					nodes.Add(new SPNode{Name=sub_folder.Name, ServerRelativeURL=sub_folder.ServerRelativeUrl, URL=GetNodeURL(client_context, sub_folder.ServerRelativeUrl), Type=SPNodeType.Folder});
+				if (include_files)
+				{
+					foreach(Microsoft.SharePoint.Client.File file in folder.Files)
+						nodes.Add(new SPNode{Name=file.Name, ServerRelativeURL=file.ServerRelativeUrl, URL=GetNodeURL(client_context, file.ServerRelativeUrl), Type=SPNodeType.File});
+				}
+				return nodes.ToArray();
+			}
+			catch(Exception ex)
+			{
+				_logger.LogWarnNormal("ISharePointProxy.GetSubFolders: "+ex.Message);
+				return null;
+			}
+		}
+
 		//Get List / DocLibrary from the Web
 		private List GetListFromWebByRootFolder(ClientContext client_context, string root_folder_url)
 		{
