@@ -283,9 +283,10 @@ namespace SharePoint.Connectors.SP2010
 				// folder level.
 				string[] doclib_structure=weburl.FileUrl.Trim(trim_characters).Split(trim_characters);
 				//Make sure the document library exists
-				List document_library=GetListFromWebByRootFolder(client_context, doclib_structure[0]);
+				List document_library=null;
 				try
 				{
+					document_library=GetListFromWebByRootFolder(client_context, doclib_structure[0]);
 					client_context.Load(document_library);
 					client_context.ExecuteQuery();
 				}
