@@ -163,8 +163,8 @@ namespace SharePoint.Connectors.SP2010.Tests
         [Fact]
         public void UtilitiesOfThePlugIn()
         {
-            ServicesProxy_Class proxy = TestSupport.Proxy("http://misc.example/");
-            ISharePointProxy plug_in = proxy;
+            ISharePointProxy plug_in = TestSupport.Proxy("http://misc.example/");
+            ServicesProxy_Class proxy = (ServicesProxy_Class)plug_in;
             Assert.Equal(14, plug_in.SharePointVersion("http://misc.example/PriraTor/"));
             WebUrl weburl = plug_in.WebUrlFromPageUrl("http://misc.example/Document_Site/DocumentSetLibrary/My%20File.txt");
             Assert.Equal(new[] { "http://misc.example/document_site", "DocumentSetLibrary/My File.txt", "DocumentSetLibrary" }, new[] { weburl.SiteUrl, weburl.FileUrl, weburl.ListRootFolder });

@@ -15,10 +15,10 @@ namespace SharePoint.Connectors.SP2010.Tests
         /// <summary>
         /// An initialised proxy, as Program joins it; each test takes a host of its own.
         /// </summary>
-        internal static ServicesProxy_Class Proxy(string host, ConnectionOptions options = null)
+        internal static ISharePointProxy Proxy(string host, ConnectionOptions options = null)
         {
-            ServicesProxy_Class proxy = new ServicesProxy_Class();
-            ((ISharePointProxy)proxy).Initialise(options ?? new ConnectionOptions { Host = host }, new PluginSettings(), new PluginLogger());
+            ISharePointProxy proxy = new ServicesProxy_Class();
+            proxy.Initialise(options ?? new ConnectionOptions { Host = host }, new PluginSettings(), new PluginLogger());
             return proxy;
         }
 

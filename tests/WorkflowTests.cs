@@ -40,7 +40,7 @@ namespace SharePoint.Connectors.SP2010.Tests
         [Fact]
         public void LibraryTemplatesAreListedAndStartedByName()
         {
-            ServicesProxy_Class proxy = TestSupport.Proxy(_host);
+            ServicesProxy_Class proxy = (ServicesProxy_Class)TestSupport.Proxy(_host);
             Assert.Equal(new[] { "Approval", "Collect Feedback" }, proxy.GetLibraryWorkflowTemplates(_host + "PriraTor/").Select(t => t.Name));
             Assert.True(proxy.StartWorkflow(_host + "PriraTor/Report.txt", "collect feedback"));
             Assert.False(proxy.StartWorkflow(_host + "PriraTor/Report.txt", "Three-state"));

@@ -1,0 +1,43 @@
+using SharePoint.Interfaces;
+using System;
+using System.IO;
+using System.Net;
+using Xunit;
+
+namespace SharePoint.Connectors.SP2010.Tests
+{
+    public class SignInTests
+    {
+        [Fact]
+        public void NetworkCredentialsOfTheProcessOrOfANamedUser()
+        {
+            Assert.Equal(14, TestSupport.Proxy("http://credentials.example/").SharePointVersion("http://credentials.example/"));
+            ConnectionOptions options = new ConnectionOptions { Host = "http://credentials.example/", UserName = "carol", Password = "secret", Domain = "example" };
+            Assert.True(TestSupport.Proxy(null, options).CheckOutDocument("http://credentials.example/PriraTor/Report.txt"));
+            Assert.Equal("carol", (string)Microsoft.SharePoint.Client.Farm.Find(Microsoft.SharePoint.Client.Farm.For("credentials.example"), "/PriraTor/Report.txt", "File").Attribute("CheckedOutBy"));
+        }
+
+        [Fact]
+        public void ClaimsSignInReusesStoredCookiesAndFailsWhenCancelled()
+        {
+            ISharePointProxy proxy = TestSupport.Proxy(null, new ConnectionOptions { Host = "https://claims.example/", UseClaimsAuthentication = true });
+            Console.SetIn(new StringReader("alice\n"));
+            Assert.Equal(14, proxy.SharePointVersion("https://claims.example/PriraTor/"));
+            Console.SetIn(new StringReader(""));
+            Assert.True(proxy.DocumentLibraryExists("https://claims.example/PriraTor/"));
+            ISharePointProxy other = TestSupport.Proxy(null, new ConnectionOptions { Host = "https://claims-other.example/", UseClaimsAuthentication = true });
+            Assert.Equal(0, other.SharePointVersion("https://claims-other.example/"));
+        }
+
+        [Fact]
+        public void SharePointOnlineSendsTheHostsCookies()
+        {
+            CookieContainer cookies = new CookieContainer();
+            cookies.Add(new Cookie("FedAuth", "token", "/", "example.sharepoint.com"));
+            ConnectionOptions options = new ConnectionOptions { Host = "https://example.sharepoint.com/", UseClaimsAuthentication = true, ClaimsAuthenticationCookies = cookies };
+            Assert.Equal(14, TestSupport.Proxy(null, options).SharePointVersion("https://example.sharepoint.com/PriraTor/"));
+            options.ClaimsAuthenticationCookies = new CookieContainer();
+            Assert.Equal(0, TestSupport.Proxy(null, options).SharePointVersion("https://example.sharepoint.com/PriraTor/"));
+        }
+    }
+}
