@@ -1,5 +1,6 @@
 using SharePoint.Interfaces;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using Xunit;
@@ -18,13 +19,21 @@ namespace SharePoint.Connectors.SP2010.Tests
         }
 
         [Fact]
-        public void ClaimsSignInReusesStoredCookiesAndFailsWhenCancelled()
+        public void ClaimsSignInReusesStoredCookiesForUploadsAndFailsWhenCancelled()
         {
             ISharePointProxy proxy = TestSupport.Proxy(null, new ConnectionOptions { Host = "https://claims.example/", UseClaimsAuthentication = true });
             Console.SetIn(new StringReader("alice\n"));
             Assert.Equal(14, proxy.SharePointVersion("https://claims.example/PriraTor/"));
             Console.SetIn(new StringReader(""));
-            Assert.True(proxy.DocumentLibraryExists("https://claims.example/PriraTor/"));
+            string path = Path.GetTempFileName();
+            foreach (string version in new[] { "v1", "v2" })
+            {
+                File.WriteAllText(path, version);
+                Assert.True(proxy.UploadDocument(path, "https://claims.example/PriraTor/claims.txt", TestSupport.PRIRATOR_ID, "", "", new List<MetadataField>(), null, true, DocumentUploadMethods.UploadNewVersion));
+            }
+            string downloaded_path = null;
+            Assert.True(proxy.DownloadDocument("https://claims.example/PriraTor/claims.txt", Path.GetTempPath(), ref downloaded_path));
+            Assert.Equal("v2", File.ReadAllText(downloaded_path));
             ISharePointProxy other = TestSupport.Proxy(null, new ConnectionOptions { Host = "https://claims-other.example/", UseClaimsAuthentication = true });
             Assert.Equal(0, other.SharePointVersion("https://claims-other.example/"));
         }
