@@ -56,6 +56,16 @@ namespace Microsoft.SharePoint.Client
             return (trail.Count == Segments(path).Length + 1 && kinds.Contains(found.Name.LocalName)) ? found : null;
         }
 
+        /// <summary>
+        /// The existing folder that a path names its last segment in.
+        /// </summary>
+        internal static XElement FolderOf(XElement farm, string path, out string name)
+        {
+            int last = path.LastIndexOf('/');
+            name = path.Substring(last + 1);
+            return Find(farm, path.Substring(0, last), "Folder", "List") ?? throw new ServerException("Folder not found: " + path);
+        }
+
         internal static XElement Child(XElement parent, string name)
         {
             return parent.Elements().FirstOrDefault(e => string.Equals(NameOf(e), name, StringComparison.OrdinalIgnoreCase));

@@ -58,11 +58,10 @@ namespace Microsoft.SharePoint.Client
             {
                 string url = parameters.Url;
                 string path = url.StartsWith("/") ? url : url.Contains("://") ? Uri.UnescapeDataString(new Uri(url).AbsolutePath) : Farm.PathOf(Node) + "/" + url;
-                int last = path.LastIndexOf('/');
-                XElement folder = Farm.Find(_context.FarmRoot, path.Substring(0, last), "Folder", "List") ?? throw new ServerException("Folder not found: " + path);
-                if (Farm.Child(folder, path.Substring(last + 1)) != null)
+                XElement folder = Farm.FolderOf(_context.FarmRoot, path, out string name);
+                if (Farm.Child(folder, name) != null)
                     throw new ServerException("A file with the name " + path + " already exists.");
-                created = Farm.AddFile(folder, path.Substring(last + 1), parameters.Content);
+                created = Farm.AddFile(folder, name, parameters.Content);
             });
             return Child<File>(() => created);
         }
@@ -133,13 +132,12 @@ namespace Microsoft.SharePoint.Client
             context.Send(context.Url);
             MemoryStream content = new MemoryStream();
             stream.CopyTo(content);
-            int last = serverRelativeUrl.LastIndexOf('/');
             lock (Farm.Sync)
             {
-                XElement folder = Farm.Find(context.FarmRoot, serverRelativeUrl.Substring(0, last), "Folder", "List") ?? throw new ServerException("Folder not found: " + serverRelativeUrl);
-                XElement file = Farm.Child(folder, serverRelativeUrl.Substring(last + 1));
+                XElement folder = Farm.FolderOf(context.FarmRoot, serverRelativeUrl, out string name);
+                XElement file = Farm.Child(folder, name);
                 if (file == null)
-                    Farm.AddFile(folder, serverRelativeUrl.Substring(last + 1), content.ToArray());
+                    Farm.AddFile(folder, name, content.ToArray());
                 else if (overwriteIfExists)
                     file.SetAttributeValue("Content", Convert.ToBase64String(content.ToArray()));
                 else
