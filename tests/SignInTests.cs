@@ -15,7 +15,7 @@ namespace SharePoint.Connectors.SP2010.Tests
             Assert.Equal(14, TestSupport.Proxy("http://credentials.example/").SharePointVersion("http://credentials.example/"));
             ConnectionOptions options = new ConnectionOptions { Host = "http://credentials.example/", UserName = "carol", Password = "secret", Domain = "example" };
             Assert.True(TestSupport.Proxy(null, options).CheckOutDocument("http://credentials.example/PriraTor/Report.txt"));
-            Assert.Equal("carol", (string)Microsoft.SharePoint.Client.Farm.Find(Microsoft.SharePoint.Client.Farm.For("credentials.example"), "/PriraTor/Report.txt", "File").Attribute("CheckedOutBy"));
+            Assert.Equal("carol", (string)TestSupport.Item("credentials.example", "/PriraTor/Report.txt").Parent.Attribute("CheckedOutBy"));
         }
 
         [Fact]
