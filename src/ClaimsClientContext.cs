@@ -103,6 +103,7 @@ namespace SharePoint.Connectors.SP2010
 				}
                 _isDisposed = true;
             }
+            base.Dispose(disposing);
         }
 
         private Uri _targetUrl;

@@ -85,17 +85,21 @@ namespace SharePoint.Connectors.SP2010
 		/// </summary>
 		public ClientContext GetClientContext(string page_url, out WebUrl weburl)
 		{
+			ClientContext client_context=null;
 			try
 			{
 				Uri host_uri=new Uri(_connectionOptions.Host);
-				ClientContext client_context=CreateClientContext(host_uri.ToString());
+				client_context=CreateClientContext(host_uri.ToString());
 
 				weburl=WebUrlFromPageUrl(client_context, new Uri(page_url));
 
 				string host_path=host_uri.GetComponents(UriComponents.Path,UriFormat.SafeUnescaped);
 				if(weburl.SiteUri.GetComponents(UriComponents.Path,UriFormat.SafeUnescaped).NonNull().Length>host_path.NonNull().Length)
+				{
 					// Only do this if the path is longer than the Connection String Host Path
+					client_context.Dispose();
 					client_context=CreateClientContext(weburl.SiteUrl);
+				}
 
 				// Loads the Web so that ServerRelativeUrl can be read by every caller without
 				// another round trip.
@@ -105,6 +109,7 @@ namespace SharePoint.Connectors.SP2010
 			}
 			catch(Exception ex)
 			{
+				client_context?.Dispose();
 				throw new SharePointProxyException("Error getting ClientContext", ex);
 			}
 		}
@@ -336,6 +341,7 @@ namespace SharePoint.Connectors.SP2010
 					// existing file at that path is overwritten.
 					downloaded_path=Path.Combine(destination_folder, ExtractFileName(document_url));
 					FileInformation sp_file = Microsoft.SharePoint.Client.File.OpenBinaryDirect(client_context, server_relative_url);
+		            using (sp_file.Stream)
 		            using (var sp_filestream = new FileStream(downloaded_path,FileMode.Create))
 		            {
 		            	bool is_reading=true;
@@ -1021,7 +1027,8 @@ namespace SharePoint.Connectors.SP2010
 			bool result=true;
 			bool continue_processing=true;
 			// GetDocumentInfo returns null on any failure, not only when nothing exists at the
-			// URI. A lookup error is therefore handled as a new document.
+			// URI. A lookup error is therefore handled as a new document, whose upload then fails
+			// rather than overwrite the document that exists.
 			SPFileBase document_info=Interface.GetDocumentInfo(library_id, destination_uri);
 			bool update_document_info=document_info!=null;
 			//Now replace the actual file
@@ -1061,10 +1068,11 @@ namespace SharePoint.Connectors.SP2010
 
 
 		/// <summary>
-		/// Writes the local file to the document at destination_uri and returns false on any error.
+		/// Writes the local file to the document at destination_uri and returns false on any error,
+		/// also when the document exists and overwrite_if_exists is false.
 		/// The file stream is closed in finally whether or not the upload succeeds.
 		/// </summary>
-		private bool UploadFile(string file_path, string destination_uri, string library_id)
+		private bool UploadFile(string file_path, string destination_uri, string library_id, bool overwrite_if_exists)
 		{
 			bool result=false;
 			Stream fileStream=null;
@@ -1099,11 +1107,10 @@ namespace SharePoint.Connectors.SP2010
 						client_context.Load(document_library);
 						client_context.ExecuteQuery();
 						// A match decides between overwriting the existing file with SaveBinary
-						// and adding a new one. The query only looks in the library's
-						// RootFolder.Files, so files in subfolders never match.
-						var file_exists=client_context.LoadQuery(document_library.RootFolder.Files.Where(f=>f.ServerRelativeUrl==server_relative_url));
+						// and adding a new one. The query looks in the folder that holds the file.
+						var file_exists=client_context.LoadQuery(client_context.Web.GetFolderByServerRelativeUrl(server_relative_url.Substring(0,server_relative_url.LastIndexOf('/'))).Files.Where(f=>f.ServerRelativeUrl==server_relative_url));
 						client_context.ExecuteQuery();
-						if (file_exists.Count()>0)
+						if ((overwrite_if_exists) && (file_exists.Count()>0))
 						{
 							_logger.LogInfoNormal("Using FileSaveBinaryInformation");
 							FileSaveBinaryInformation saveBinaryInfo = new FileSaveBinaryInformation();
@@ -1130,9 +1137,10 @@ namespace SharePoint.Connectors.SP2010
 					{
 						//AuthenticationMode Default
 						_logger.LogInfoNormal("Executing SaveBinaryDirect");
-						// The final true overwrites an existing file at that path. The stream is
-						// read from its current position, which is still the start here.
-						Microsoft.SharePoint.Client.File.SaveBinaryDirect(client_context, server_relative_url, fileStream, true);
+						// overwrite_if_exists decides whether an existing file at that path is
+						// overwritten. The stream is read from its current position, which is
+						// still the start here.
+						Microsoft.SharePoint.Client.File.SaveBinaryDirect(client_context, server_relative_url, fileStream, overwrite_if_exists);
 						_logger.LogInfoNormal("Completed SaveBinaryDirect");
 					}
 					result=true;
@@ -1279,7 +1287,7 @@ namespace SharePoint.Connectors.SP2010
 				}
 			}
 			_logger.LogInfoNormal("ISharePointProxy.UploadNewVersion: Uploading file");
-			if (!UploadFile(file_path, document_info.URL, library_id))
+			if (!UploadFile(file_path, document_info.URL, library_id, true))
 			{
 				_logger.LogWarnNormal("Unable to upload file: "+document_info.URL);
 				_logger.LogUserErrorMessage("Unable to upload file: "+document_info.URL);
@@ -1313,7 +1321,7 @@ namespace SharePoint.Connectors.SP2010
 			SPFileBase document_info=null;
 			bool doc_already_checkedout=false;
 			_logger.LogInfoNormal("ISharePointProxy.UploadNewDocument: Uploading file");
-			if (!UploadFile(file_path, destination_uri, library_id))
+			if (!UploadFile(file_path, destination_uri, library_id, false))
 			{
 				_logger.LogWarnNormal("Unable to upload file: "+destination_uri);
 				_logger.LogUserErrorMessage("Unable to upload file: "+destination_uri);

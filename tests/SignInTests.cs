@@ -29,10 +29,10 @@ namespace SharePoint.Connectors.SP2010.Tests
             foreach (string version in new[] { "v1", "v2" })
             {
                 File.WriteAllText(path, version);
-                Assert.True(proxy.UploadDocument(path, "https://claims.example/PriraTor/claims.txt", TestSupport.PRIRATOR_ID, "", "", new List<MetadataField>(), null, true, DocumentUploadMethods.UploadNewVersion));
+                Assert.True(proxy.UploadDocument(path, "https://claims.example/PriraTor/A/claims.txt", TestSupport.PRIRATOR_ID, "", "", new List<MetadataField>(), null, true, DocumentUploadMethods.UploadNewVersion));
             }
             string downloaded_path = null;
-            Assert.True(proxy.DownloadDocument("https://claims.example/PriraTor/claims.txt", Path.GetTempPath(), ref downloaded_path));
+            Assert.True(proxy.DownloadDocument("https://claims.example/PriraTor/A/claims.txt", Path.GetTempPath(), ref downloaded_path));
             Assert.Equal("v2", File.ReadAllText(downloaded_path));
             ISharePointProxy other = TestSupport.Proxy(null, new ConnectionOptions { Host = "https://claims-other.example/", UseClaimsAuthentication = true });
             Assert.Equal(0, other.SharePointVersion("https://claims-other.example/"));
