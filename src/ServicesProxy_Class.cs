@@ -1108,7 +1108,7 @@ namespace SharePoint.Connectors.SP2010
 						client_context.ExecuteQuery();
 						// A match decides between overwriting the existing file with SaveBinary
 						// and adding a new one. The query looks in the folder that holds the file.
-						var file_exists=client_context.LoadQuery(client_context.Web.GetFolderByServerRelativeUrl(server_relative_url.Substring(0,server_relative_url.LastIndexOf('/'))).Files.Where(f=>f.ServerRelativeUrl==server_relative_url));
+						var file_exists=client_context.LoadQuery(client_context.Web.GetFolderByServerRelativeUrl(SplitLastFolderFromURL(server_relative_url)[0]).Files.Where(f=>f.ServerRelativeUrl==server_relative_url));
 						client_context.ExecuteQuery();
 						if ((overwrite_if_exists) && (file_exists.Count()>0))
 						{
